@@ -108,6 +108,7 @@ namespace Metastrip
                 using (var document = PdfReader.Open(ms, PdfDocumentOpenMode.Modify))
                 {
                     document.Info.Elements.Clear();
+                    document.Internals.Catalog.Elements.Remove("/Metadata");
                     using (MemoryStream outStream = new MemoryStream())
                     {
                         // Saving to memory first means a failure during Save leaves the file on
@@ -150,11 +151,12 @@ namespace Metastrip
             }
             catch { }
 
-            using (var image = new MagickImage(filePath))
+            using (var images = new MagickImageCollection(filePath))
             {
                 // Write re-encodes the image, so lossy formats are compressed again.
-                image.Strip();
-                image.Write(filePath);
+                foreach (var image in images)
+                    image.Strip();
+                images.Write(filePath);
             }
         }
     }

@@ -51,7 +51,7 @@ namespace Metastrip.Tests
         }
 
         [Fact]
-        public void PdfLosesItsInfoEntriesAndKeepsItsPages()
+        public void PdfLosesItsInfoEntriesAndXmpAndKeepsItsPages()
         {
             string path = Path.Combine(folder, "paper.pdf");
             using (var document = new PdfDocument())
@@ -71,6 +71,8 @@ namespace Metastrip.Tests
                 Assert.Equal("", document.Info.Author);
                 Assert.Equal("", document.Info.Title);
             }
+            // PDFsharp also wrote the author into an XMP stream, which must not stay behind.
+            Assert.DoesNotContain("Alice", File.ReadAllText(path, Encoding.Latin1));
         }
 
         [Fact]
@@ -117,6 +119,23 @@ namespace Metastrip.Tests
                 Assert.Null(image.GetAttribute("comment"));
                 Assert.Equal((40u, 30u), (image.Width, image.Height));
             }
+        }
+
+        [Fact]
+        public void AnimatedGifKeepsEveryFrame()
+        {
+            string path = Path.Combine(folder, "wave.gif");
+            using (var frames = new MagickImageCollection())
+            {
+                foreach (var color in new[] { MagickColors.Red, MagickColors.Green, MagickColors.Blue })
+                    frames.Add(new MagickImage(color, 20, 10) { AnimationDelay = 10 });
+                frames.Write(path);
+            }
+
+            MetadataRemover.ProcessFile(path);
+
+            using (var frames = new MagickImageCollection(path))
+                Assert.Equal(3, frames.Count);
         }
 
         [Fact]
